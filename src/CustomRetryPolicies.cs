@@ -32,7 +32,7 @@ public class CustomRetryStrategy : RetryStrategy
 {
 
     //Define the default delegate to return a ShouldRetry instance
-    private static ShouldRetry t;
+    private static ShouldRetry defaultShouldRetry;
 
     private readonly int retryCount = 3;
     private readonly TimeSpan retryInterval = TimeSpan.FromMilliseconds(1000);  
@@ -54,9 +54,9 @@ public class CustomRetryStrategy : RetryStrategy
 
             // One delegate that never retries is shared by all zero-count instances, since it
             // holds no instance state.
-            if (t == null)
-                t = new ShouldRetry(DefaultShouldRetry);
-            return t;
+            if (defaultShouldRetry == null)
+                defaultShouldRetry = new ShouldRetry(DefaultShouldRetry);
+            return defaultShouldRetry;
         }
         else
             return new ShouldRetry(ShouldRetry);
