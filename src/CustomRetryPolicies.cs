@@ -12,9 +12,9 @@ public class CustomTransientErrorDetectionStrategy : ITransientErrorDetectionStr
 {
 
     private List<Type> exceptionTypesToRetry;
-    public CustomTransientErrorDetectionStrategy(List<Type> exceptionType)
+    public CustomTransientErrorDetectionStrategy(List<Type> exceptionTypes)
     {
-        this.exceptionTypesToRetry = exceptionType;
+        this.exceptionTypesToRetry = exceptionTypes;
     }
 
     public bool IsTransient(Exception ex)
